@@ -59,9 +59,9 @@ public sealed class CaptureMeter
         if (samples < MeasuringSamples) return Audibility.Measuring;
         return previous switch
         {
-            Audibility.Quiet => level > LoudEnter ? Audibility.Loud : level < QuietExit ? Audibility.Quiet : Audibility.Good,
-            Audibility.Loud => level < QuietEnter ? Audibility.Quiet : level < LoudExit ? Audibility.Good : Audibility.Loud,
-            _ => level < QuietEnter ? Audibility.Quiet : level > LoudEnter ? Audibility.Loud : Audibility.Good
+            Audibility.Quiet => level > LoudEnter ? Audibility.Loud : level < QuietExit ? Audibility.Quiet : Audibility.Detected,
+            Audibility.Loud => level < QuietEnter ? Audibility.Quiet : level < LoudExit ? Audibility.Detected : Audibility.Loud,
+            _ => level < QuietEnter ? Audibility.Quiet : level > LoudEnter ? Audibility.Loud : Audibility.Detected
         };
     }
 }

@@ -24,9 +24,10 @@ public static class MicUsage
             .ToList();
     }
 
-    // Unpackaged apps: the path is stored with '#' in place of '\'; packaged keys are returned as they are.
+    // Unpackaged apps: the path is stored with '#' in place of '\'; it is turned into '/', which
+    // Path splits on everywhere. Packaged keys are returned as they are.
     private static string ProcessName(string key) =>
-        key.Contains('#') ? Path.GetFileNameWithoutExtension(key.Replace('#', '\\')) : key;
+        key.Contains('#') ? Path.GetFileNameWithoutExtension(key.Replace('#', '/')) : key;
 
     // Display name: the executable name for unpackaged apps, otherwise the last dotted segment
     // of the family name before its first '_'.

@@ -207,5 +207,3 @@ public static partial class TranslationGate
     /// </summary>
     [GeneratedRegex(@"^([A-Za-z]:[\\/]|\\\\|[/~][^\s]*$)")] private static partial Regex PathPattern();
 }
-
-public enum ChineseScript { Unknown, Simplified, Traditional }
