@@ -117,9 +117,9 @@ internal static class LocalSendEndpoints
             // Zero marks acceptance. Any verdict without its own code is refused as forbidden.
             var status = verdict switch
             {
-                UploadVerdict.Accepted => 0,
-                UploadVerdict.NoSession => 400,
-                UploadVerdict.Busy => 409,
+                UploadVerdict.Ok => 0,
+                UploadVerdict.BadRequest => 400,
+                UploadVerdict.AlreadyReceiving => 409,
                 _ => 403,
             };
             if (status != 0) return Results.StatusCode(status);
