@@ -78,7 +78,7 @@ while (Console.ReadLine() is { } line)
     var rest = words.Length > 1 ? words[1].Trim() : "";
     if (question is { } asked)
     {
-        if (words[0].ToLowerInvariant() is "y" or "n") asked.TrySetResult(words[0].Equals("y", StringComparison.OrdinalIgnoreCase));
+        if (words[0].ToLowerInvariant() is var reply and ("y" or "n")) asked.TrySetResult(reply == "y");
         else Console.WriteLine("Answer y or n.");
     }
     else if (words[0] == "pair") Pair();

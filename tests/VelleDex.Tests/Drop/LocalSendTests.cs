@@ -14,7 +14,7 @@ public class LocalSendTests
 
     static object Offer(params object[] files) => new { info = Sender, files = files.ToDictionary(f => (string)f.GetType().GetProperty("id")!.GetValue(f)!) };
 
-    static object File(string id, string content, string? sha256 = null) =>
+    static object Entry(string id, string content, string? sha256 = null) =>
         new { id, fileName = id + ".bin", size = Encoding.UTF8.GetByteCount(content), fileType = "application/octet-stream", sha256 = sha256 ?? Sha(content) };
 
     static string Sha(string content) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(content)));
@@ -50,13 +50,13 @@ public class LocalSendTests
     {
         await using var drop = await DropHarness.StartAsync();
         using var client = drop.LocalSend();
-        var (session, tokens) = await PrepareAsync(client, Offer(File("song", "la la la")));
+        var (session, tokens) = await PrepareAsync(client, Offer(Entry("song", "la la la")));
         Assert.Single(Assert.Single(drop.Asked));
         Assert.True(drop.Receive.Busy);
 
         using var uploaded = await UploadAsync(client, session, "song", tokens.GetProperty("song").GetString(), "la la la");
         Assert.Equal(HttpStatusCode.OK, uploaded.StatusCode);
-        Assert.Equal("la la la", System.IO.File.ReadAllText(Path.Combine(drop.Folder, "song.bin")));
+        Assert.Equal("la la la", File.ReadAllText(Path.Combine(drop.Folder, "song.bin")));
         var item = Assert.Single(drop.Received);
         Assert.Equal((DropItemKind.File, "song.bin", "Sender phone"), (item.Kind, item.Name, item.From));
         Assert.False(drop.Receive.Busy);
@@ -68,7 +68,7 @@ public class LocalSendTests
         await using var drop = await DropHarness.StartAsync();
         using var client = drop.LocalSend();
         drop.Accept = false;
-        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync("prepare-upload", Offer(File("a", "x")))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync("prepare-upload", Offer(Entry("a", "x")))).StatusCode);
 
         drop.Accept = true;
         var message = new { id = "m", fileName = "m.txt", size = 2, fileType = "text/plain", preview = "hi" };
@@ -85,10 +85,10 @@ public class LocalSendTests
         using var client = drop.LocalSend();
         object[] malformed =
         [
-            new { files = new { a = File("a", "x") } },
-            new { info = new { alias = " ", fingerprint = "f" }, files = new { a = File("a", "x") } },
+            new { files = new { a = Entry("a", "x") } },
+            new { info = new { alias = " ", fingerprint = "f" }, files = new { a = Entry("a", "x") } },
             new { info = Sender, files = new { } },
-            new { info = Sender, files = new { b = File("a", "x") } },
+            new { info = Sender, files = new { b = Entry("a", "x") } },
             Offer(new { id = "a", fileName = " ", size = 1, fileType = "x" }),
             Offer(new { id = "a", fileName = "a", size = -1, fileType = "x" }),
         ];
@@ -96,7 +96,7 @@ public class LocalSendTests
             Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("prepare-upload", offer)).StatusCode);
         Assert.Empty(drop.Asked);
 
-        var tooMany = Offer([.. Enumerable.Range(0, 1001).Select(i => File($"f{i}", "x"))]);
+        var tooMany = Offer([.. Enumerable.Range(0, 1001).Select(i => Entry($"f{i}", "x"))]);
         var wrapping = Offer(new { id = "a", fileName = "a", size = 5, fileType = "x" }, new { id = "b", fileName = "b", size = long.MaxValue - 3, fileType = "x" });
         var huge = Offer(new { id = "a", fileName = "a", size = long.MaxValue, fileType = "x" });
         foreach (var offer in new[] { tooMany, wrapping, huge })
@@ -110,10 +110,10 @@ public class LocalSendTests
         await using var drop = await DropHarness.StartAsync();
         using var client = drop.LocalSend();
         using var stranger = drop.LocalSend("127.0.0.2");
-        var (session, tokens) = await PrepareAsync(client, Offer(File("a", "aaa"), File("b", "bbb"), File("c", "ccc", sha256: Sha("other"))));
+        var (session, tokens) = await PrepareAsync(client, Offer(Entry("a", "aaa"), Entry("b", "bbb"), Entry("c", "ccc", sha256: Sha("other"))));
         var token = (string file) => tokens.GetProperty(file).GetString();
 
-        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("prepare-upload", Offer(File("z", "z")))).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("prepare-upload", Offer(Entry("z", "z")))).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await UploadAsync(client, "no-such-session", "a", token("a"), "aaa")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await UploadAsync(client, session, "a", token("b"), "aaa")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await UploadAsync(stranger, session, "a", token("a"), "aaa")).StatusCode);
