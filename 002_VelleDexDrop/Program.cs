@@ -1,6 +1,7 @@
 // Drop on its own: pair a phone, offer it files and texts, and answer LocalSend offers on the console.
 // Settings: --address (the IPv4 address to bind, 127.0.0.1 by default), --port (the browser port, 53318),
-// --localsend-port (53317) and --folder (the receive folder, ~/Downloads/Drop, created when missing).
+// --localsend-port (53317), --localsend (off when the machine already has a working LocalSend; on by default)
+// and --folder (the receive folder, ~/Downloads/Drop, created when missing).
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -11,13 +12,17 @@ var settings = new ConfigurationBuilder().AddCommandLine(args).Build();
 var address = IPAddress.Parse(settings["address"] ?? "127.0.0.1");
 var browserPort = int.Parse(settings["port"] ?? "53318");
 var localSendPort = int.Parse(settings["localsend-port"] ?? "53317");
+var localSend = settings["localsend"] != "off";
 var folder = Path.GetFullPath(settings["folder"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "Drop"));
 Directory.CreateDirectory(folder);
 
 // LocalSend peers know this PC by the SHA-256 of its certificate, which Self gives as the fingerprint.
 using var key = RSA.Create(2048);
-using var certificate = new CertificateRequest($"CN={Environment.MachineName}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+using var created = new CertificateRequest($"CN={Environment.MachineName}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
     .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+// Windows (Schannel) refuses the ephemeral key of a freshly made certificate for a server, so the
+// served one is loaded back from its own PKCS#12 export.
+using var certificate = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pkcs12), null);
 
 var pairing = new DropPairing();
 var offers = new DropOffers();
@@ -59,7 +64,7 @@ var context = new DropContext
 DropHost host;
 try
 {
-    host = await DropHost.StartAsync(new DropHostOptions([address], browserPort, localSendPort, certificate), context);
+    host = await DropHost.StartAsync(new DropHostOptions([address], browserPort, localSendPort, certificate, localSend), context);
 }
 catch (Exception failure)
 {
@@ -68,7 +73,7 @@ catch (Exception failure)
 }
 
 Console.WriteLine($"Drop is running; received files go to {folder}.");
-Console.WriteLine($"LocalSend senders can reach https://{address}:{localSendPort}.");
+if (localSend) Console.WriteLine($"LocalSend senders can reach https://{address}:{localSendPort}.");
 Pair();
 Console.WriteLine("Commands: pair, offer PATH, text WORDS, quit.");
 

@@ -11,8 +11,9 @@ namespace VelleDex.Tests.Drop;
 /// <summary>Drop as the program joins it: the real classes in one DropContext, a host on 127.0.0.1, clients for both ports.</summary>
 sealed class DropHarness : IAsyncDisposable
 {
-    static readonly X509Certificate2 Certificate = new CertificateRequest("CN=drop-test", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-        .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+    // Loaded back from its PKCS#12 export, as the start does, so Windows can serve its key.
+    static readonly X509Certificate2 Certificate = X509CertificateLoader.LoadPkcs12(new CertificateRequest("CN=drop-test", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+        .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1)).Export(X509ContentType.Pkcs12), null);
 
     public FakeTimeProvider Clock { get; } = new();
     public DropPairing Pairing { get; }
