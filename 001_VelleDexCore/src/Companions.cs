@@ -337,12 +337,12 @@ public sealed class CompanionStore
             if (item.ValueKind != JsonValueKind.Object || pet == null) continue;
             // The older "species" or "color" field is used only when the newer id is missing. A
             // number maps through the catalog, or becomes "legacy-species-N" when the catalog has
-            // no match.
+            // no match. Any other kind keeps the default.
             if (!Property(item, "speciesId", out _) && Property(item, "species", out var speciesProperty))
             {
                 if (speciesProperty.ValueKind == JsonValueKind.String)
                     pet.SpeciesId = speciesProperty.GetString()?.ToLowerInvariant() ?? "unknown";
-                else if (speciesProperty.TryGetInt32(out var speciesValue))
+                else if (speciesProperty.ValueKind == JsonValueKind.Number && speciesProperty.TryGetInt32(out var speciesValue))
                     pet.SpeciesId = CompanionCatalog.SpeciesFor((PetSpecies)speciesValue)?.Id ?? "legacy-species-" + speciesValue;
             }
             if (!Property(item, "colorId", out _) && Property(item, "color", out var colorProperty) && colorProperty.ValueKind == JsonValueKind.String)

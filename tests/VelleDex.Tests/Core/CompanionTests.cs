@@ -110,14 +110,14 @@ public class CompanionTests : IDisposable
     public void CompanionStore_migrates_a_legacy_pets_array_and_keeps_the_original()
     {
         var legacy = Path.Combine(_dir, "pets.json");
-        File.WriteAllText(legacy, """[{ "name": "Bubbles", "species": 3, "color": "gold" }, { "name": "Rex", "species": "Dog" }]""");
+        File.WriteAllText(legacy, """[{ "name": "Bubbles", "species": 3, "color": "gold" }, { "name": "Rex", "species": "Dog" }, { "name": "Tom", "species": null }]""");
         var store = new CompanionStore(SavePath);
         var result = store.Load();
 
         Assert.Equal((false, false), (result.Recovered, result.ReadOnly));
         Assert.StartsWith("Existing companions were migrated", result.Message);
         var pets = result.Collection.Pets;
-        Assert.Equal([("fish", "gold"), ("dog", "cream")], pets.Select(p => (p.SpeciesId, p.ColorId)));
+        Assert.Equal([("fish", "gold"), ("dog", "cream"), ("cat", "cream")], pets.Select(p => (p.SpeciesId, p.ColorId)));
         Assert.Equal(result.Collection.Habitats.Single(h => h.Kind == HabitatKind.Aquarium).Id, pets[0].HabitatId);
         Assert.True(store.Save(result.Collection));
         Assert.True(File.Exists(legacy));
