@@ -29,8 +29,8 @@ public static class AudioMixer
             var readings = g.ToList();
             // The row's volume is the loudest session's, so the slider never starts below any of
             // them.
-            var peak = readings.Max(s => s.Volume);
-            var low = readings.Min(s => s.Volume);
+            var loudest = readings.Max(s => s.Volume);
+            var quietest = readings.Min(s => s.Volume);
             // Distinct devices decide OtherDevice: only a program whose sessions all play on one
             // non-default device gets a device label.
             var devices = readings.Select(s => s.DeviceId).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
@@ -40,9 +40,9 @@ public static class AudioMixer
                 g.Key,
                 readings[0].IsSystem ? "System sounds" : readings[0].Name,
                 readings[0].ExePath,
-                peak,
+                loudest,
                 readings.All(s => s.Muted),
-                peak - low > 0.005f,
+                loudest - quietest > 0.005f,
                 readings.Max(s => s.Peak),
                 readings[0].IsSystem,
                 devices.Length == 1 && !string.Equals(devices[0], defaultDeviceId, StringComparison.OrdinalIgnoreCase) ? devices[0] : null,

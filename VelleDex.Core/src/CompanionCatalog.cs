@@ -117,7 +117,7 @@ public static class CompanionCatalog
         var regions = MovementRegions(species, kind);
         // With no usable region, a fixed fallback point is returned instead of throwing from
         // First().
-        if (regions.Count==0) return new(HabitatHeight, 120);
+        if (regions.Count==0) return new(HabitatWidth / 2, 120);
         if (regions.Any(x=>x.Contains(point))) return point;
         return regions.Select(x=>x.Clamp(point)).OrderBy(x=>x.DistanceTo(point)).First();
     }
@@ -128,13 +128,13 @@ public static class CompanionCatalog
         => Regions(species, kind).Select(region => {
             // Horizontal inset on each side. In the aquarium (width 296), a fish region becomes
             // 272 wide.
-            var h = species == PetSpecies.Fish ? 12 : 10;
+            var inset = species == PetSpecies.Fish ? 12 : 10;
             // Fish keep 10 clear below the top of their region. Land pets are held at y 28 or
             // lower for cats and dogs, and 22 or lower for turtles.
             var top = species == PetSpecies.Fish ? region.Y + 10 : Math.Max(region.Y, species is PetSpecies.Cat or PetSpecies.Dog ? 28 : 22);
             var bottom = region.Bottom - (species == PetSpecies.Fish ? 10 : 0);
             // Height never drops below 1, and the top never passes the bottom, so a thin region
             // still gives a valid rectangle.
-            return new CompanionRect(region.X + h, Math.Min(top, bottom), region.Width - h * 2, Math.Max(1, bottom - top));
+            return new CompanionRect(region.X + inset, Math.Min(top, bottom), region.Width - inset * 2, Math.Max(1, bottom - top));
         }).ToArray();
 }

@@ -71,10 +71,10 @@ public static partial class TranslationGate
     {
         // A null or all-whitespace text becomes empty, and LooksLikeProse then rejects it as
         // NotProse.
-        string text_ = (text ?? "").Trim();
+        string trimmed = (text ?? "").Trim();
         // Checked before length, so a long block of code reports NotProse rather than TooLong.
-        if (!LooksLikeProse(text_)) return TranslationSkip.NotProse;
-        if (text_.Length > MaxAutoLength) return TranslationSkip.TooLong;
+        if (!LooksLikeProse(trimmed)) return TranslationSkip.NotProse;
+        if (trimmed.Length > MaxAutoLength) return TranslationSkip.TooLong;
         // A missing guess is treated the same as a low-confidence one.
         if (guess is null || guess.Probability < MinConfidence) return TranslationSkip.Unsure;
 
@@ -89,7 +89,7 @@ public static partial class TranslationGate
             // Decided on the text, not on the language guess: whatever the ID model said, the
             // script of what is actually there is what it already is. Anything that is neither or
             // both is left alone.
-            return Script(text_) switch
+            return Script(trimmed) switch
             {
                 ChineseScript.Simplified => target.Code == "zh-Hans" ? TranslationSkip.AlreadyTarget : TranslationSkip.None,
                 ChineseScript.Traditional => target.Code == "zh-Hant" ? TranslationSkip.AlreadyTarget : TranslationSkip.None,
@@ -113,11 +113,11 @@ public static partial class TranslationGate
     {
         // There is no prose check and no language guess here. The only rule is that the text
         // contains at least one letter, within MaxManualLength characters.
-        string text_ = (text ?? "").Trim();
+        string trimmed = (text ?? "").Trim();
         // Symbols, digits or whitespace alone give the model nothing to translate.
-        if (text_.Count(char.IsLetter) == 0) return TranslationSkip.NotProse;
+        if (trimmed.Count(char.IsLetter) == 0) return TranslationSkip.NotProse;
         // The limit is inclusive: a text of exactly 6,000 characters is still allowed.
-        return text_.Length <= MaxManualLength ? TranslationSkip.None : TranslationSkip.TooLong;
+        return trimmed.Length <= MaxManualLength ? TranslationSkip.None : TranslationSkip.TooLong;
     }
 
     /// <summary>

@@ -60,7 +60,7 @@ internal static class BrowserEndpoints
             drop.PersistPairing?.Invoke();
             // The cookie's lifetime matches the idle expiry, and HttpOnly keeps page script from
             // reading the token.
-            http.Response.Cookies.Append(Cookie, paired.Value.Item2, new CookieOptions
+            http.Response.Cookies.Append(Cookie, paired.Value.Token, new CookieOptions
             {
                 HttpOnly = true,
                 SameSite = SameSiteMode.Lax,
