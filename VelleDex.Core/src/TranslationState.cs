@@ -29,10 +29,10 @@ public sealed class TranslationBook
     /// The starting book. It is immutable, so every change returns a new instance and this one is
     /// never touched.
     /// </summary>
-    public static readonly TranslationBook Empty = new(System.Collections.Immutable.ImmutableDictionary<string, ClipTranslation>.Empty);
-    private readonly System.Collections.Immutable.ImmutableDictionary<string, ClipTranslation> _items;
+    public static readonly TranslationBook Empty = new(ImmutableDictionary<string, ClipTranslation>.Empty);
+    private readonly ImmutableDictionary<string, ClipTranslation> _items;
 
-    private TranslationBook(System.Collections.Immutable.ImmutableDictionary<string, ClipTranslation> items) => _items = items;
+    private TranslationBook(ImmutableDictionary<string, ClipTranslation> items) => _items = items;
 
     /// <summary>
     /// Returns null for a clip that was never started or has been removed.

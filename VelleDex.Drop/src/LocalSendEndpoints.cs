@@ -146,10 +146,9 @@ internal static class LocalSendEndpoints
                     http.Request.Body, drop.ReceiveFolder(), file.FileName, file.Size, file.Sha256, watch.Token,
                     commitFinal: (partial, final) =>
                     {
-                        string? adopted = null;
                         // The move runs inside TryCommitUpload, so a cancel and a commit cannot
                         // both win for the same file.
-                        if (!drop.Receive.TryCommitUpload(sessionId, fileId, () => { File.Move(partial, final); return final; }, out adopted))
+                        if (!drop.Receive.TryCommitUpload(sessionId, fileId, () => { File.Move(partial, final); return final; }, out var adopted))
                             throw new OperationCanceledException(watch.Token);
                         committed = true;
                         return adopted!;
