@@ -61,7 +61,7 @@ internal static class LocalSendEndpoints
             if (http.Connection.RemoteIpAddress is not { } ip) return Results.BadRequest();
 
             // If a transfer is already running, or another offer is being asked about, the answer is busy.
-            if (drop.Receive.Busy || !await Asking.WaitAsync(0)) return Results.StatusCode(409);
+            if (drop.Receive.Busy || !await Asking.WaitAsync(0)) return Results.StatusCode(StatusCodes.Status409Conflict);
             // The finally block releases the offer lock on every return path, including a declined
             // or failed offer.
             try
@@ -71,7 +71,7 @@ internal static class LocalSendEndpoints
                 var files = request.Files.Values.ToList();
 
                 // A declined offer is refused.
-                if (!await drop.AcceptAsync(request.Info, files, ip, http.RequestAborted)) return Results.StatusCode(403);
+                if (!await drop.AcceptAsync(request.Info, files, ip, http.RequestAborted)) return Results.StatusCode(StatusCodes.Status403Forbidden);
 
                 // A text message has no upload phase. It is handed over as soon as it is accepted.
                 var message = LocalSendRules.MessageText(request);
@@ -90,19 +90,19 @@ internal static class LocalSendEndpoints
                 var incoming = 0L;
                 foreach (var file in files)
                 {
-                    if (file.Size > long.MaxValue - incoming) return Results.StatusCode(403);
+                    if (file.Size > long.MaxValue - incoming) return Results.StatusCode(StatusCodes.Status403Forbidden);
                     incoming += file.Size;
                 }
                 // A refusal from the admission check, or no drive root to measure, answers 403
                 // like a declined offer.
                 if (root is null ||
                     DropAdmission.Check(files.Count, incoming, new DriveInfo(root).AvailableFreeSpace) != DropRefusal.None)
-                    return Results.StatusCode(403);
+                    return Results.StatusCode(StatusCodes.Status403Forbidden);
 
                 // A null result means a session could not be opened, so the answer is busy.
                 var begun = drop.Receive.TryBegin(ip.ToString(), request, request.Files.Keys);
                 return begun is null
-                    ? Results.StatusCode(409)
+                    ? Results.StatusCode(StatusCodes.Status409Conflict)
                     : Results.Json(begun, LocalSendJson.Options);
             }
             finally { Asking.Release(); }
@@ -118,9 +118,9 @@ internal static class LocalSendEndpoints
             var status = verdict switch
             {
                 UploadVerdict.Ok => 0,
-                UploadVerdict.BadRequest => 400,
-                UploadVerdict.AlreadyReceiving => 409,
-                _ => 403,
+                UploadVerdict.BadRequest => StatusCodes.Status400BadRequest,
+                UploadVerdict.AlreadyReceiving => StatusCodes.Status409Conflict,
+                _ => StatusCodes.Status403Forbidden,
             };
             if (status != 0) return Results.StatusCode(status);
 
@@ -163,9 +163,9 @@ internal static class LocalSendEndpoints
                 // IncomingFiles throws.
                 return Results.StatusCode(e.Message switch
                 {
-                    "Checksum mismatch" => 422,
-                    "NotEnoughSpace" => 507,   // no room; the sender may retry
-                    _ => 400,
+                    "Checksum mismatch" => StatusCodes.Status422UnprocessableEntity,
+                    nameof(DropRefusal.NotEnoughSpace) => StatusCodes.Status507InsufficientStorage,   // no room; the sender may retry
+                    _ => StatusCodes.Status400BadRequest,
                 });
             }
             catch (BadHttpRequestException)
@@ -177,7 +177,7 @@ internal static class LocalSendEndpoints
             {
                 // A cancel that comes from the session is answered here. A client disconnect
                 // propagates past this filter.
-                return Results.StatusCode(409);   // the session was cancelled
+                return Results.StatusCode(StatusCodes.Status409Conflict);   // the session was cancelled
             }
             finally
             {
@@ -189,7 +189,7 @@ internal static class LocalSendEndpoints
         // Only the address that opened a session may cancel it. Any other caller gets 403.
         group.MapPost("/cancel", (HttpContext http, string sessionId) =>
             drop.Receive.Cancel(sessionId, http.Connection.RemoteIpAddress?.ToString() ?? "")
-                ? Results.Ok() : Results.StatusCode(403));
+                ? Results.Ok() : Results.StatusCode(StatusCodes.Status403Forbidden));
     }
 
     /// <summary>
